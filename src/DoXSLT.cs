@@ -87,7 +87,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 					outputter.WriteLine("File '" + args[1] + "' not found!");
 					return 1;
 				}
-				srcStream = new FileStream(args[1], FileMode.Open);
+				srcStream = new FileStream(args[1], FileMode.Open, FileAccess.Read);
 			} else if (args[0] == "-f" || args[0] == "-F") {
 				try {
 					srcStream = MakeFileListXML(args[1], (args[0] == "-F"));
