@@ -104,6 +104,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 			// args[2] should point to the XSLT to use
 			if (!File.Exists(args[2])) {
 				outputter.WriteLine("File '" + args[2] + "' not found!");
+				if (srcStream != null) srcStream.Close();
 				return 1;
 			}
 
@@ -116,6 +117,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 						i++;
 					} else {
 						outputter.WriteLine("Missing output file name\n" + usageText);
+						if (srcStream != null) srcStream.Close();
 						return 1;
 					}
 				} else if (args[i] == "-d") {
@@ -128,6 +130,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 					param = args[i].Split('=');
 					if (param.Length != 2) {
 						outputter.WriteLine("Invalid XSLT Parameter '" + args[i] + "'\n" + usageText);
+						if (srcStream != null) srcStream.Close();
 						return 1;
 					}
 					// Parameters are bound in the empty namespace, matching unprefixed xsl:param
@@ -138,7 +141,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 
 			// Null when -f or -F matched no files.
 			if (srcStream != null) {
-				rtn = TransformDoc(srcStream, args[2], outputDoc, outputScript, resultDoc, xslArgs, outputter);
+				rtn = TransformDoc(srcStream, args[1], args[2], outputDoc, outputScript, resultDoc, xslArgs, outputter);
 				srcStream.Close();
 			} else {
 				rtn = 1;
@@ -146,9 +149,9 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 			return rtn;			
 		}
 
-		private static int TransformDoc(Stream sourceDoc, string xsltDoc, bool bAllowDoc, bool bAllowScript, string resultDoc, XsltArgumentList xslArgs, TextWriter errorWriter) {
+		private static int TransformDoc(Stream sourceDoc, string sourceName, string xsltDoc, bool bAllowDoc, bool bAllowScript, string resultDoc, XsltArgumentList xslArgs, TextWriter errorWriter) {
 
-			TextWriter outputter;
+			TextWriter outputter = null;
 
 			try {	
 				//create the XmlUrlResolver instance
@@ -169,9 +172,10 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 				// Transform XML document
 				xslt.Transform(new XPathDocument(sourceDoc), xslArgs, new XmlTextWriter(outputter));
 				outputter.Close();	
-				errorWriter.WriteLine("Transformed " + sourceDoc + " to " + resultDoc);
+				errorWriter.WriteLine("Transformed " + sourceName + " to " + resultDoc);
 			} catch (Exception e) {
 				errorWriter.WriteLine("Exception: " + e.ToString());
+				if (outputter != null && resultDoc != "con:") outputter.Close();
 				// Status 2 separates transform failures from the parameter errors reported as 1.
 				return 2;
 			}
