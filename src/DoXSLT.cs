@@ -104,7 +104,9 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 			// args[2] should point to the XSLT to use
 			if (!File.Exists(args[2])) {
 				outputter.WriteLine("File '" + args[2] + "' not found!");
-				if (srcStream != null) srcStream.Close();
+				if (srcStream != null) {
+					srcStream.Close();
+				}
 				return 1;
 			}
 
@@ -117,7 +119,9 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 						i++;
 					} else {
 						outputter.WriteLine("Missing output file name\n" + usageText);
-						if (srcStream != null) srcStream.Close();
+						if (srcStream != null) {
+							srcStream.Close();
+						}
 						return 1;
 					}
 				} else if (args[i] == "-d") {
@@ -130,7 +134,9 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 					param = args[i].Split('=');
 					if (param.Length != 2) {
 						outputter.WriteLine("Invalid XSLT Parameter '" + args[i] + "'\n" + usageText);
-						if (srcStream != null) srcStream.Close();
+						if (srcStream != null) {
+							srcStream.Close();
+						}
 						return 1;
 					}
 					// Parameters are bound in the empty namespace, matching unprefixed xsl:param
@@ -175,7 +181,9 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 				errorWriter.WriteLine("Transformed " + sourceName + " to " + resultDoc);
 			} catch (Exception e) {
 				errorWriter.WriteLine("Exception: " + e.ToString());
-				if (outputter != null && resultDoc != "con:") outputter.Close();
+				if (outputter != null && resultDoc != "con:") {
+					outputter.Close();
+				}
 				// Status 2 separates transform failures from the parameter errors reported as 1.
 				return 2;
 			}
