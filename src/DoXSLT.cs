@@ -111,7 +111,7 @@ Return status may be 0 => No error, 1 => Parameter Error, 2 => Transform Error."
 			}
 
 			// Cycle through the paramaters
-			for (int i=3; i<args.Length; i++) {
+			for (int i=posArgs; i<args.Length; i++) {
 				if (args[i] == "-o") {
 					if ((i+1)<args.Length) {
 						resultDoc = args[i+1];
