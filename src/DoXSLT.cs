@@ -32,14 +32,14 @@ namespace DoXSLT
 			if (fsiOldList != null) {
 				newLength += fsiOldList.Length;
 			}
-			Array a = Array.CreateInstance(Type.GetType("DoXSLT.MyFileSystemInfo"), newLength);
+			MyFileSystemInfo[] a = new MyFileSystemInfo[newLength];
 			for (int i=fsiList.GetLowerBound(0);i<=fsiList.GetUpperBound(0);i++){
 				a.SetValue(new MyFileSystemInfo(fsiList[i]), i);
 			}
 			if (fsiOldList != null) {
 				fsiOldList.CopyTo(a, fsiList.GetUpperBound(0)+1);
 			}
-			return (MyFileSystemInfo[])a;
+			return a;
 		}
 
 	}
